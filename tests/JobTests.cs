@@ -1,9 +1,11 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Text.RegularExpressions;
 using HarmonyLib;
 using Photon.Pun;
 using UnityEngine;
+using UnityEngine.SceneManagement;
 using Xunit;
 using Object = UnityEngine.Object;
 
@@ -94,5 +96,161 @@ public class JobTests
             float clockwiseFromUp = Mathf.Repeat(Mathf.Atan2(x, y) * Mathf.Rad2Deg, 360f);
             Assert.InRange(Mathf.Abs(Mathf.Repeat(clockwiseFromUp - 90f - 45f * k + 180f, 360f) - 180f), 0f, 10f);
         }
+    }
+
+    [Fact]
+    public void ReleasingOnAMarkSpraysItOntoTheAimedGroundAndSendsItToReadyPeers()
+    {
+        string log = Run("scene", Floor, Ahead, "spawn", "join", "peer 21", "pick 3 7", "marks");
+        Assert.Contains("TrailMarks: placed a mark (up).", log);
+        Assert.Contains("1 marks drawn", log);
+        Assert.Contains("  up at (0.00, 0.00, 1.00), 1152 triangles, shown", log);
+        Assert.DoesNotContain("emote played", log);
+        object[] content = (object[])PhotonNetwork.Sent.Last().Content;
+        Assert.Equal(new[] { 21 }, PhotonNetwork.Sent.Last().TargetActors);
+        Assert.Equal(("quadero.trailmarks/1", 0), ((string)content[0], (int)content[2]));
+
+        // An emote's slice still plays the emote.
+        Assert.Contains("emote played: Wave", Run("pick 1 1"));
+        Run("leave 21");
+    }
+
+    [Fact]
+    public void NothingIsSprayedWithoutGroundWithinReachOrACharacter()
+    {
+        int sent = PhotonNetwork.Sent.Count;
+        string log = Run("scene", Floor, Ahead, "join", "peer 22", "pick 3 7");
+        Assert.DoesNotContain("placed", log);
+        Assert.DoesNotContain("emote played", log);
+
+        // Level with the floor, and 20 m above it: nothing to mark within 10 m either time.
+        log = Run("spawn", "look 0 1.7 -2 0 1.7 5", "pick 3 7", "look 0 20 0 0 0 0", "pick 3 7", "marks", "leave 22");
+        Assert.Equal(2, Matches(log, "TrailMarks: no mark placed (nothing to mark within 10 m where you aim)."));
+        Assert.Contains("0 marks drawn", log);
+        Assert.Equal(sent, PhotonNetwork.Sent.Count);
+    }
+
+    [Fact]
+    public void TheEraserRemovesTheClosestOwnMarkWithinOneMetre()
+    {
+        // Looking straight down, the aimed points are exact: marks at x = 0 and x = 1.
+        Run("scene", Floor, "spawn", "join", "peer 23", "look 0 2 0 0 0 0", "pick 3 7", "look 1 2 0 1 0 0", "pick 3 1");
+        string log = Run("look 0.4 2 0 0.4 0 0", "pick 4 5", "marks");
+        Assert.Contains("TrailMarks: erased one of your marks.", log);
+        Assert.Contains("1 marks drawn", log);
+        Assert.Contains("  right at (1.00, 0.00, 0.00)", log);
+        Assert.Equal("quadero.trailmarks/erase/1", ((object[])PhotonNetwork.Sent.Last().Content)[0]);
+        Assert.Equal(new[] { 23 }, PhotonNetwork.Sent.Last().TargetActors);
+
+        // Exactly 1 m away still counts; after that none is left near.
+        log = Run("look 2 2 0 2 0 0", "pick 4 5", "pick 4 5", "marks", "leave 23");
+        Assert.Equal(1, Matches(log, "TrailMarks: erased one of your marks."));
+        Assert.Contains("TrailMarks: no mark erased (none of your marks within 1 m of the aimed point).", log);
+        Assert.Contains("0 marks drawn", log);
+    }
+
+    [Fact]
+    public void MovingTheStickFromAMarkToAnEmptySliceSpraysNothing()
+    {
+        // Page 4 has danger up (slice 7), nothing down-right (slice 2) and the cross right (slice 1).
+        string log = Run("scene", Floor, Ahead, "spawn", "pad 4 7 2", "marks");
+        Assert.DoesNotContain("placed", log);
+        Assert.Contains("0 marks drawn", log);
+        Assert.Contains("TrailMarks: placed a mark (cross).", Run("pad 4 7 1"));
+    }
+
+    [Fact]
+    public void APeerThatAnnouncesIsSentThisPCsLiveMarksOldestFirst()
+    {
+        Run("join", "scene");
+        object Announced() => PhotonNetwork.LocalPlayer.CustomProperties.GetValueOrDefault(MarkNet.PropertyKey);
+        object before = Announced();
+        Run(Floor);
+        Assert.Equal(before, Announced());
+        Run("spawn");
+        Assert.NotEqual(before, Announced());
+
+        // The next scene's character may come before a frame has run without one: it is announced all the same.
+        before = Announced();
+        SceneManager.LoadScene("next");
+        new GameObject("Character").AddComponent<Character>();
+        Run(Floor);
+        Assert.NotEqual(before, Announced());
+
+        PhotonNetwork.Enter(24);
+        Run("look 0 2 0 0 0 0", "pick 3 7", "look 1 2 0 1 0 0", "pick 3 1");
+        int sent = PhotonNetwork.Sent.Count;
+        Run("peer 25");
+        Assert.Equal(new[] { 0, 2 }, PhotonNetwork.Sent.Skip(sent).Select(e => (int)((object[])e.Content)[2]));
+        Assert.All(PhotonNetwork.Sent.Skip(sent), e => Assert.Equal(new[] { 25 }, e.TargetActors));
+        Assert.DoesNotContain(PhotonNetwork.Sent, e => e.TargetActors.Contains(24));
+        Run("leave 24", "leave 25");
+    }
+
+    [Fact]
+    public void APeersMarkIsDrawnHereOnceAndItsTenNewestAreKept()
+    {
+        // A repeated id, then the eraser's kind and a zero normal, which are no marks.
+        string log = Run("scene", Floor, "peer 26", "mark 26 1 9 2 0 2 0 1 0 0 0 1", "mark 26 1 9 2 0 2 0 1 0 0 0 1",
+            "mark 26 2 11 2 0 2 0 1 0 0 0 1", "mark 26 3 1 2 0 2 0 0 0 0 0 1", "marks");
+        Assert.Contains("1 marks drawn", log);
+        Assert.Contains("  danger at (2.00, 0.00, 2.00), 1152 triangles, shown", log);
+        Assert.Equal(1, Matches(log, "TrailMarks: ignored an event with the TrailMarks code that is not a TrailMarks mark."));
+
+        log = Run(Enumerable.Range(4, 10).Select(id => $"mark 26 {id} 0 2 0 2 0 1 0 0 0 1").Append("marks").ToArray());
+        Assert.Contains("10 marks drawn", log);
+        Assert.DoesNotContain("danger", log);
+
+        // Its ground is not here yet: it waits, and is drawn within a second of the ground appearing.
+        log = Run("mark 26 20 8 -30 0 0 0 1 0 0 0 1", "ground far -30 -0.5 0 4 1 4", "frames 10", "marks", "leave 26");
+        Assert.Contains("TrailMarks: a mark from another player waits for its ground on this PC.", log);
+        Assert.Contains("TrailMarks: a mark from another player was placed after its ground appeared.", log);
+        Assert.Contains("  luggage at (-30.00, 0.00, 0.00), 1152 triangles, shown", log);
+    }
+
+    [Fact]
+    public void APeersEraseRemovesThatPeersMarkAndNoOther()
+    {
+        Run("scene", Floor, "peer 27", "peer 28", "mark 27 1 0 1 0 1 0 1 0 0 0 1", "mark 28 1 2 -1 0 1 0 1 0 0 0 1");
+        string log = Run("erase 27 1", "marks", "leave 27", "leave 28");
+        Assert.Contains("TrailMarks: another player erased one of their marks.", log);
+        Assert.Contains("1 marks drawn", log);
+        Assert.Contains("  right at (-1.00, 0.00, 1.00)", log);
+    }
+
+    [Fact]
+    public void APeerThatLeavesTakesItsMarksWithIt()
+    {
+        Run("scene", Floor, "peer 29", "peer 30", "mark 29 1 0 1 0 1 0 1 0 0 0 1", "mark 30 1 2 -1 0 1 0 1 0 0 0 1");
+        string log = Run("leave 29", "marks", "leave 30");
+        Assert.Contains("1 marks drawn", log);
+        Assert.Contains("  right at (-1.00, 0.00, 1.00)", log);
+    }
+
+    [Fact]
+    public void MarksFollowTheirGround()
+    {
+        Run("scene", Floor, "ground ledge 5 0 5 2 1 2", "spawn", "look 0 2 0 0 0 0", "pick 3 7", "peer 31",
+            "mark 31 1 9 5 0.5 5 0 1 0 0 0 1", "mark 31 2 8 -30 0 0 0 1 0 0 0 1");
+        string log = Run("hide ledge", "marks");
+        Assert.Contains("  up at (0.00, 0.00, 0.00), 1152 triangles, shown", log);
+        Assert.Contains("  danger at (5.00, 0.50, 5.00), 1152 triangles, hidden", log);
+
+        log = Run("show ledge", "remove floor", "marks");
+        Assert.Contains("1 marks drawn", log);
+        Assert.Contains("  danger at (5.00, 0.50, 5.00), 1152 triangles, shown", log);
+
+        // The luggage waited for ground in the scene it came in, so it is not drawn in the next one.
+        log = Run("scene", "ground far -30 -0.5 0 4 1 4", "frames 10", "marks", "leave 31");
+        Assert.Contains("0 marks drawn", log);
+    }
+
+    [Fact]
+    public void NoTriangleCrossesFromOneColliderToAnother()
+    {
+        // Two level boxes meet at x = 0, so one column of the mark's 24 by 24 cells lies across the seam.
+        string log = Run("scene", "ground west -5 -0.5 0 10 1 10", "ground east 5 -0.5 0 10 1 10", "spawn",
+            "look 0.01 2 0 0.01 0 0", "pick 3 7", "marks");
+        Assert.Contains("  up at (0.01, 0.00, 0.00), 1104 triangles, shown", log);
     }
 }
