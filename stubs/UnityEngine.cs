@@ -367,7 +367,7 @@ namespace UnityEngine
 
     public sealed class SpriteRenderer : Renderer
     {
-        static readonly Material Default = new() { name = "Sprites-Default" };
+        static readonly Material Default = new();
         public SpriteRenderer() => sharedMaterial = Default;
     }
 

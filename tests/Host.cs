@@ -27,7 +27,7 @@ static class Host
         Directory.SetCurrentDirectory(Directory.CreateTempSubdirectory("trailmarks").FullName);
         string settings = Path.Combine("BepInEx", "config", Plugin.Guid + ".cfg");
         Directory.CreateDirectory(Path.GetDirectoryName(settings));
-        File.WriteAllText(settings, "[General]\n# Read once at start.\nEnabled = false\n");
+        File.WriteAllText(settings, "[General]\nEnabled = false\n");
 
         EmoteWheel wheel = Session.BuildWheel(Enumerable.Range(0, 8).Select(s => new Vector3(Mathf.Sin(s * 45f * Mathf.Deg2Rad), Mathf.Cos(s * 45f * Mathf.Deg2Rad), 0f)).ToArray(), Session.GameEmotes());
         GameObject manager = new("BepInEx_Manager");

@@ -209,22 +209,19 @@ public class JobTests
     }
 
     [Fact]
-    public void APeersEraseRemovesThatPeersMarkAndNoOther()
+    public void APeersEraseOrDepartureRemovesThatPeersMarksAndNoOthers()
     {
-        Run("scene", Floor, "peer 27", "peer 28", "mark 27 1 0 1 0 1 0 1 0 0 0 1", "mark 28 1 2 -1 0 1 0 1 0 0 0 1");
-        string log = Run("erase 27 1", "marks", "leave 27", "leave 28");
+        // The same id from three players: only the sender's mark is erased, only the leaver's go.
+        Run("scene", Floor, "peer 27", "peer 28", "peer 29", "mark 27 1 0 1 0 1 0 1 0 0 0 1", "mark 28 1 2 -1 0 1 0 1 0 0 0 1",
+            "mark 29 1 4 -1 0 -1 0 1 0 0 0 1");
+        string log = Run("erase 27 1", "marks");
         Assert.Contains("TrailMarks: another player erased one of their marks.", log);
-        Assert.Contains("1 marks drawn", log);
-        Assert.Contains("  right at (-1.00, 0.00, 1.00)", log);
-    }
+        Assert.Contains("2 marks drawn", log);
+        Assert.DoesNotContain("  up at", log);
 
-    [Fact]
-    public void APeerThatLeavesTakesItsMarksWithIt()
-    {
-        Run("scene", Floor, "peer 29", "peer 30", "mark 29 1 0 1 0 1 0 1 0 0 0 1", "mark 30 1 2 -1 0 1 0 1 0 0 0 1");
-        string log = Run("leave 29", "marks", "leave 30");
+        log = Run("leave 28", "marks", "leave 27", "leave 29");
         Assert.Contains("1 marks drawn", log);
-        Assert.Contains("  right at (-1.00, 0.00, 1.00)", log);
+        Assert.Contains("  down at (-1.00, 0.00, -1.00)", log);
     }
 
     [Fact]
