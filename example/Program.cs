@@ -53,7 +53,8 @@ public sealed class Session
         wheel.Played += data => Console.WriteLine($"emote played: {LocalizedText.GetText(data.emoteName)}");
     }
 
-    static Vector3 Direction(float degrees) => new(Mathf.Sin(degrees * Mathf.Deg2Rad), Mathf.Cos(degrees * Mathf.Deg2Rad), 0f);
+    //On screen, x right and y up, for a direction counted clockwise from up.
+    public static Vector3 Direction(float degrees) => new(Mathf.Sin(degrees * Mathf.Deg2Rad), Mathf.Cos(degrees * Mathf.Deg2Rad), 0f);
 
     //The game's own two pages: plain names and blank icons.
     public static EmoteWheelData[] GameEmotes() => Emotes.Select(name =>

@@ -29,7 +29,7 @@ static class Host
         Directory.CreateDirectory(Path.GetDirectoryName(settings));
         File.WriteAllText(settings, "[General]\nEnabled = false\n");
 
-        EmoteWheel wheel = Session.BuildWheel(Enumerable.Range(0, 8).Select(s => new Vector3(Mathf.Sin(s * 45f * Mathf.Deg2Rad), Mathf.Cos(s * 45f * Mathf.Deg2Rad), 0f)).ToArray(), Session.GameEmotes());
+        EmoteWheel wheel = Session.BuildWheel(Enumerable.Range(0, 8).Select(s => Session.Direction(45f * s)).ToArray(), Session.GameEmotes());
         GameObject manager = new("BepInEx_Manager");
         manager.AddComponent<Plugin>();
         wheel.gameObject.SetActive(true);
