@@ -25,7 +25,7 @@ internal static class MarkIcons
     /// One cached sprite per entry kind, 0 to 11 including Erase; any other kind is outside this
     /// array.
     /// </summary>
-    private static readonly Sprite[] Sprites = new Sprite[12];
+    private static readonly Sprite[] Sprites = new Sprite[MarkKind.EntryCount];
 
     /// <summary>
     /// Builds the sprite on first request and returns the cached one afterwards.

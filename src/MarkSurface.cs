@@ -8,7 +8,7 @@ namespace TrailMarks;
 internal static class MarkSurface
 {
     //Marks of one kind share one material and one icon.
-    static readonly Material[] Materials = new Material[11];
+    static readonly Material[] Materials = new Material[MarkKind.Count];
 
     //The grid spans the square tile the icon is uploaded in, so the icon fills it exactly; the
     //resolution only decides how smoothly it follows relief smaller than the mark's own size.

@@ -150,7 +150,7 @@ internal static class WheelPage
     /// Kinds 0 to 11. Kinds 0 to 7 fill the first marks page by direction; kinds 8 to 11 are the
     /// symbols, and kind 11 is the eraser.
     /// </summary>
-    static readonly EmoteWheelData[] Marks = new EmoteWheelData[12];
+    static readonly EmoteWheelData[] Marks = new EmoteWheelData[MarkKind.EntryCount];
 
     //Warn once per wheel rather than every time it opens.
     static readonly HashSet<int> Warned = new();
@@ -190,10 +190,10 @@ internal static class WheelPage
 
     static EmoteWheelData Symbol(int direction)
     {
-        if (direction == DangerDirection) return Data(9);
-        if (direction == LuggageDirection) return Data(8);
-        if (direction == CrossDirection) return Data(10);
-        if (direction == EraseDirection) return Data(11);
+        if (direction == DangerDirection) return Data(MarkKind.Danger);
+        if (direction == LuggageDirection) return Data(MarkKind.Luggage);
+        if (direction == CrossDirection) return Data(MarkKind.Cross);
+        if (direction == EraseDirection) return Data(MarkKind.Erase);
         return null;
     }
 
@@ -246,7 +246,7 @@ internal static class WheelPage
             Vector3 up = wheel.slices[s].GetUpVector();
             // An up of (1,0) gives 90°, so direction 2; (-1,0) gives -90°, wrapped to 270°, so
             // direction 6; 350° rounds to 8 and wraps to 0.
-            int direction = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(up.x, up.y) * Mathf.Rad2Deg, 360f) / 45f) % 8;
+            int direction = Mathf.RoundToInt(Mathf.Repeat(Mathf.Atan2(up.x, up.y) * Mathf.Rad2Deg, 360f) / 45f) % SliceCount;
             // Eight slices with no shared direction cover all eight directions exactly once.
             if (taken[direction])
             {
@@ -320,7 +320,7 @@ internal static class WheelPage
                 if (Character.localCharacter == null)
                     return false;
 
-                if (kind == 11)
+                if (kind == MarkKind.Erase)
                     Eraser.EraseAimed();
                 else
                     Spray.Place(kind);
