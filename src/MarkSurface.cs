@@ -75,7 +75,7 @@ internal static class MarkSurface
         // Up is expected to lie in the surface plane; if it were parallel to Normal, across would
         // be zero and every ray in a row would start from the same spot.
         Vector3 across = Vector3.Cross(packet.Normal, packet.Up).normalized;
-        int layer = (int)HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
+        int mask = HelperFunctions.GetMask(HelperFunctions.LayerType.TerrainMap);
         for (int row = 0; row < Corners; row++)
         {
             for (int col = 0; col < Corners; col++)
@@ -89,7 +89,7 @@ internal static class MarkSurface
                 // Corner offsets run from -0.375 to +0.375 m along across and Up. Each ray starts
                 // 0.25 m above the plane and runs 0.5 m, so only surface within 0.25 m either side
                 // of the placed point is found.
-                if (!Physics.Raycast(packet.Point + across * ((u - 0.5f) * Width) + packet.Up * ((v - 0.5f) * Width) + packet.Normal * RayStart, -packet.Normal, out RaycastHit hit, RayDistance, layer, QueryTriggerInteraction.Ignore))
+                if (!Physics.Raycast(packet.Point + across * ((u - 0.5f) * Width) + packet.Up * ((v - 0.5f) * Width) + packet.Normal * RayStart, -packet.Normal, out RaycastHit hit, RayDistance, mask, QueryTriggerInteraction.Ignore))
                     continue;
 
                 // Taken before Add, so it is the index of the vertex about to be added.
