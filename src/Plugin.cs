@@ -261,21 +261,21 @@ internal static class WheelPage
         int pages = wheel.pages;
         // With 2 pages the array grows to 32 entries: the first marks page is 16 to 23 and the
         // symbols page is 24 to 31.
-        EmoteWheelData[] data_ = new EmoteWheelData[(pages + 2) * SliceCount];
+        EmoteWheelData[] grown = new EmoteWheelData[(pages + 2) * SliceCount];
 
         //A mod that ran first may already have listed more than the pages it covers; what fits goes back unchanged and the rest is dropped.
-        Array.Copy(wheel.data, data_, Math.Min(wheel.data.Length, pages * SliceCount));
+        Array.Copy(wheel.data, grown, Math.Min(wheel.data.Length, pages * SliceCount));
         for (int s = 0; s < SliceCount; s++)
         {
-            data_[pages * SliceCount + s] = Data(directions[s]);
+            grown[pages * SliceCount + s] = Data(directions[s]);
             // Symbol gives null for odd directions, so those slices stay empty on the symbols
             // page.
-            data_[(pages + 1) * SliceCount + s] = Symbol(directions[s]);
+            grown[(pages + 1) * SliceCount + s] = Symbol(directions[s]);
         }
         EnsureNames();
 
         // Nothing is written to the wheel until the whole new array is built.
-        wheel.data = data_;
+        wheel.data = grown;
         wheel.pages = pages + 2;
         Plugin.Log.LogInfo($"TrailMarks: added the marks pages to the emote wheel (pages {pages + 1} and {pages + 2} of {pages + 2}).");
     }
