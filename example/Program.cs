@@ -21,7 +21,6 @@ for (string line = Console.ReadLine(); line != null; line = Console.ReadLine())
 public sealed class Session
 {
     const string Usage = "usage: ground NAME X Y Z SX SY SZ | hide NAME | show NAME | remove NAME | look X Y Z TX TY TZ | spawn | join | peer N | leave N | open | lang NAME | pick P S | pad P S T | mark N ID KIND X Y Z NX NY NZ UX UY UZ | erase N ID | frames K | scene | marks";
-    static readonly string[] Directions = { "up", "up-right", "right", "down-right", "down", "down-left", "left", "up-left" };
     static readonly string[] Emotes =
     {
         "Wave", "Point", "Thumbs up", "Salute", "Dance", "Sit", "Shrug", "Cheer",
@@ -162,7 +161,7 @@ public sealed class Session
         wheel.gameObject.SetActive(true);
         for (int p = 0; p < wheel.pages; p++)
             Console.WriteLine($"page {p + 1}" + string.Concat(Enumerable.Range(0, 8).Select(s =>
-                $" | {s + 1} {Directions[(s + 2) % 8]}: {(wheel.data[p * 8 + s] == null ? "-" : LocalizedText.GetText(wheel.data[p * 8 + s].emoteName))}")));
+                $" | {s + 1} {MarkKind.LogName((s + 2) % 8)}: {(wheel.data[p * 8 + s] == null ? "-" : LocalizedText.GetText(wheel.data[p * 8 + s].emoteName))}")));
     }
 
     //The pointer or the stick rests on a slice, and the player lets go of the wheel.
