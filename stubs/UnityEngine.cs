@@ -1,7 +1,7 @@
 // Stand-in for the Unity engine, which can't be had here. It holds only the members that TrailMarks
 // and its host call, doing the plain work they rely on: objects that compare equal to null once
 // destroyed, components whose messages are found by name, a frame step, ray casts against boxes and
-// scene loads. It renders nothing: meshes, textures and materials only hold their data.
+// scene loads. It renders nothing: meshes, textures and materials only hold what is read back.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -337,12 +337,10 @@ namespace UnityEngine
 
     public sealed class Mesh : Object
     {
-        readonly List<Vector3> points = new();
         readonly List<int> indices = new();
 
-        public Vector3[] vertices => points.ToArray();
         public int[] triangles => indices.ToArray();
-        public void SetVertices(List<Vector3> inVertices) { points.Clear(); points.AddRange(inVertices); }
+        public void SetVertices(List<Vector3> inVertices) { }
         public void SetUVs(int channel, List<Vector2> uvs) { }
         public void SetColors(List<Color32> inColors) { }
         public void SetTriangles(List<int> triangles, int submesh) { indices.Clear(); indices.AddRange(triangles); }
@@ -397,12 +395,11 @@ namespace UnityEngine
     //Axis-aligned at its transform's position, the only kind the host's ground needs.
     public sealed class BoxCollider : Collider
     {
-        public Vector3 center { get; set; }
         public Vector3 size { get; set; } = Vector3.one;
 
         internal override bool Enter(Vector3 origin, Vector3 direction, out float distance, out Vector3 normal)
         {
-            Vector3 low = transform.position + center - size / 2f, high = transform.position + center + size / 2f;
+            Vector3 low = transform.position - size / 2f, high = transform.position + size / 2f;
             float near = float.NegativeInfinity, far = float.PositiveInfinity;
             normal = Vector3.zero;
             for (int axis = 0; axis < 3; axis++)
